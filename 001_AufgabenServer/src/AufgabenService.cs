@@ -532,11 +532,11 @@ namespace AufgabenServer
                 ServerThread ClientThread = new ServerThread(client);
                 ClientThread.VerbindungsID = verbindungsID;
                 verbindungsID = verbindungsID + 1;
-                AufgabenServerEventLog.WriteEntry(ClientThread.IP + " hat eine Verbindung aufgebaut", EventLogEntryType.Information, 200);
                 ClientThread.ClientDisconnected +=
                     new ClientEventHandler(ClientThread_ClientDisconnected);
 
                 ClientThreads.Add(ClientThread);
+                AufgabenServerEventLog.WriteEntry(ClientThread.IP + " hat eine Verbindung aufgebaut", EventLogEntryType.Information, 200);
             }
         }
 
@@ -610,9 +610,9 @@ namespace AufgabenServer
 
         protected override void OnStop()
         {
-            listener.Stop();
-
             if (th != null && th.IsAlive) th.Abort();
+
+            listener.Stop();
 
             foreach (ServerThread ct in ClientThreads)
             {
