@@ -79,8 +79,7 @@ namespace AufgabenServerTests
                     Assert.Equal(42, nachricht.A_NR);
                     Assert.Equal(AufgabeAktion.Erledigt, nachricht.NachrichtenTyp);
                 }
-                Assert.Contains("Aufgabe 42 Aktion: Erledigt", server.Ausgabe);
-                LaufenderServer.Warte(() => server.EventLog.Contains("Aufgabe 42 Aktion: Erledigt"));
+                LaufenderServer.Warte(() => server.Ausgabe.Contains("Aufgabe 42 Aktion: Erledigt") && server.EventLog.Contains("Aufgabe 42 Aktion: Erledigt"));
             }
         }
 
@@ -145,7 +144,7 @@ namespace AufgabenServerTests
 
                 anna.Sende(new ChatNachricht { nachricht = "ohne Umschlag" });
                 Assert.Null(anna.Empfange());
-                Assert.Contains("Empfang eines fremden Protokolls!", server.Ausgabe);
+                LaufenderServer.Warte(() => server.Ausgabe.Contains("Empfang eines fremden Protokolls!"));
             }
         }
 

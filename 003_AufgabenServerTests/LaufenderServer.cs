@@ -105,7 +105,7 @@ namespace AufgabenServerTests
             // mono-service fängt SIGTERM erst nach OnStart ab (Bit 15 in SigCgt).
             Warte(() => prozess.HasExited || (Convert.ToUInt64(File.ReadAllLines("/proc/" + prozess.Id + "/status").First(z => z.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x4000) != 0);
             Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(Ordner, "lock")).Trim()).WaitForExit();
-            prozess.WaitForExit(15000);
+            if (prozess.WaitForExit(15000)) prozess.WaitForExit();
         }
 
         public Client Angemeldet(string name, int id)

@@ -125,7 +125,7 @@ namespace AufgabenServer
                 }
             }
 
-            private Thread mainThread;
+            public Thread mainThread;
             public bool isReceivingData = false;
             public bool isSendingData = false;
             private TcpClient connection = null;
@@ -148,7 +148,6 @@ namespace AufgabenServer
                 ServerThreadEventLog.MachineName = ".";
                 // Every Client will run on its own Thread
                 mainThread = new Thread(Run);
-                mainThread.Start();
                 verbundenSeit = DateTime.Now;
             }
 
@@ -532,11 +531,12 @@ namespace AufgabenServer
                 ServerThread ClientThread = new ServerThread(client);
                 ClientThread.VerbindungsID = verbindungsID;
                 verbindungsID = verbindungsID + 1;
+                AufgabenServerEventLog.WriteEntry(ClientThread.IP + " hat eine Verbindung aufgebaut", EventLogEntryType.Information, 200);
                 ClientThread.ClientDisconnected +=
                     new ClientEventHandler(ClientThread_ClientDisconnected);
 
                 ClientThreads.Add(ClientThread);
-                AufgabenServerEventLog.WriteEntry(ClientThread.IP + " hat eine Verbindung aufgebaut", EventLogEntryType.Information, 200);
+                ClientThread.mainThread.Start();
             }
         }
 
