@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -28,6 +29,26 @@ namespace AufgabenServerTests
             {
                 Assert.Contains("Der Server wurde gestartet und ist unter folgender Adresse erreichbar 127.0.0.1:" + server.Port, server.Ausgabe);
                 LaufenderServer.Warte(() => server.Log.Contains("[INFO") && server.EventLog.Contains("127.0.0.1 hat eine Verbindung aufgebaut"));
+            }
+        }
+
+        [Fact]
+        public void Start_MitBelegtemPort_Scheitert()
+        {
+            TcpListener belegt = new TcpListener(IPAddress.Loopback, 0);
+            belegt.Start();
+            try
+            {
+                using (LaufenderServer server = new LaufenderServer(port: ((IPEndPoint)belegt.LocalEndpoint).Port))
+                {
+                    Assert.True(server.HasExited);
+                    Assert.NotEqual(0, server.ExitCode);
+                    Assert.Contains("Der Server konnte nicht auf der Adresse 127.0.0.1:" + server.Port + " gestartet werden", server.Log);
+                }
+            }
+            finally
+            {
+                belegt.Stop();
             }
         }
 
@@ -94,6 +115,16 @@ namespace AufgabenServerTests
                 bernd.Sende(new ServerProtokoll { einstellungsNachricht = new EinstellungsNachricht() });
                 Assert.NotNull(anna.Empfange().einstellungsNachricht);
                 Assert.NotNull(bernd.Empfange().einstellungsNachricht);
+
+                // Das Senden an bernd scheitert, während annas Nachrichten weitergeleitet werden: anna bleibt verbunden.
+                for (int i = 0; i < 200; i++) anna.Sende(new ServerProtokoll { einstellungsNachricht = new EinstellungsNachricht() });
+                Assert.NotNull(anna.Empfange().einstellungsNachricht);
+                bernd.Abbrechen();
+                for (int i = 1; i < 200; i++)
+                {
+                    ServerProtokoll nachricht;
+                    while ((nachricht = anna.Empfange()).einstellungsNachricht == null) Assert.NotNull(nachricht.userVerfügbarNachricht);
+                }
             }
         }
 

@@ -24,7 +24,7 @@ namespace AufgabenServerTests
         private readonly Process prozess;
         private readonly StringBuilder ausgabe = new StringBuilder();
 
-        public LaufenderServer(string dbPass = null)
+        public LaufenderServer(string dbPass = null, int port = 0)
         {
             Directory.CreateDirectory(Ordner);
             foreach (string datei in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
@@ -32,7 +32,7 @@ namespace AufgabenServerTests
 
             TcpListener frei = new TcpListener(IPAddress.Loopback, 0);
             frei.Start();
-            Port = ((IPEndPoint)frei.LocalEndpoint).Port;
+            Port = port != 0 ? port : ((IPEndPoint)frei.LocalEndpoint).Port;
             frei.Stop();
 
             string ini = Path.Combine(Ordner, "Config.ini");
@@ -160,6 +160,15 @@ namespace AufgabenServerTests
                 bytes.Add((byte)b);
             }
             return (ServerProtokoll)NachrichtenSerializer.DeserializeObject(Encoding.UTF8.GetString(bytes.ToArray()));
+        }
+
+        /// <summary>
+        /// Schließt hart (RST), ohne die empfangenen Nachrichten zu lesen.
+        /// </summary>
+        public void Abbrechen()
+        {
+            tcp.LingerState = new LingerOption(true, 0);
+            tcp.Close();
         }
 
         public void Dispose()

@@ -20,7 +20,7 @@ namespace AufgabenServer
     public class AufgabenService : ServiceBase
     {
         static TcpListener listener = null;
-        static ArrayList ClientThreads = new ArrayList();
+        static ArrayList ClientThreads = ArrayList.Synchronized(new ArrayList());
         private static int _port = 8080;
         private static string _host = "";
         private static int verbindungsID = 1;
@@ -270,7 +270,7 @@ namespace AufgabenServer
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine("Empfang eines fremden Protokolls!");
-                        Console.WriteLine("VERBINDUNGS-ID {0}; IP {1}", AufgabenService.verbindungsID, IP);
+                        Console.WriteLine("VERBINDUNGS-ID {0}; IP {1}", VerbindungsID, IP);
                         Console.WriteLine("Trenne Verbindung...");
                         OnClientDisconnected(new ClientEventArgs(this, IP + " Verbindung wurde durch Server getrennt."));
 
@@ -282,12 +282,13 @@ namespace AufgabenServer
             protected virtual void OnClientDisconnected(ClientEventArgs e)
             {
                 Console.WriteLine(e.Message, IP);
-                ServerLog.WriteLine(e.Message, ServerLog.LogTyp.INFO);
+                ServerLog.WriteLine(string.Format(e.Message, IP), ServerLog.LogTyp.INFO);
                 this._connected = false;
                 if (ClientDisconnected != null)
                     ClientDisconnected(this, e);
                 connection.Close();
-                Thread.CurrentThread.Abort();
+                if (Thread.CurrentThread == mainThread) Thread.CurrentThread.Abort();
+                else stop = true;
             }
 
             private void Run()
@@ -328,6 +329,10 @@ namespace AufgabenServer
                     OnClientDisconnected(new ClientEventArgs(this,
                     "Client {0} hat die Verbindung getrennt."));
                 }
+                else
+                {
+                    connection.Close();
+                }
             }
 
             public void Broadcast(Object nachrichtenObject)
@@ -335,12 +340,15 @@ namespace AufgabenServer
                 string data = NachrichtenSerializer.SerializeObject(nachrichtenObject) + Encoding.UTF8.GetString(new byte[] { AufgabenService.delimiter });
                 Byte[] bytes = Encoding.UTF8.GetBytes(data);
 
-                while (isSendingData)
+                lock (this)
                 {
-                    Thread.Sleep(300);
-                    Console.WriteLine("Warten auf Übetragung...");
+                    while (isSendingData)
+                    {
+                        Thread.Sleep(300);
+                        Console.WriteLine("Warten auf Übetragung...");
+                    }
+                    isSendingData = true;
                 }
-                isSendingData = true;
                
 
                
@@ -487,6 +495,11 @@ namespace AufgabenServer
                 AufgabenServerEventLog.WriteEntry(serverStarted + " - Der Server wurde gestartet und ist unter folgender Adresse erreichbar " + _host + ":" + _port, EventLogEntryType.Information, 0);
                 ServerLog.WriteLine("Der Server wurde auf der Adresse " + _host + ":" + _port + " gestartet", ServerLog.LogTyp.INFO);
             }
+            else
+            {
+                ServerLog.WriteLine("Der Server konnte nicht auf der Adresse " + _host + ":" + _port + " gestartet werden", ServerLog.LogTyp.FEHLER);
+                throw new InvalidOperationException("Der Server konnte nicht auf der Adresse " + _host + ":" + _port + " gestartet werden");
+            }
         }
 
         private void KARUSSELL_TIMER_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -614,7 +627,7 @@ namespace AufgabenServer
 
             listener.Stop();
 
-            foreach (ServerThread ct in ClientThreads)
+            foreach (ServerThread ct in (ArrayList)ClientThreads.Clone())
             {
                 Console.WriteLine("Trenne Verbindung: {0} - {1}", ct.IP, ct.USER_NAME);
                 ct.stop = true;
@@ -645,7 +658,7 @@ namespace AufgabenServer
         static public Dictionary<string, int> VerbundeneUser()
         {
             Dictionary<string, int> Verbunden = new Dictionary<string, int>();
-            ArrayList ar = new ArrayList(ClientThreads);
+            ArrayList ar = (ArrayList)ClientThreads.Clone();
 
             foreach (ServerThread _clientThread in ar)
             {
@@ -657,7 +670,7 @@ namespace AufgabenServer
 
         static public void SendeChatNachricht(ServerProtokoll nachrichtenobject)
         {
-            var empfänger = (ClientThreads.Cast<ServerThread>().Where(st =>
+            var empfänger = (((ArrayList)ClientThreads.Clone()).Cast<ServerThread>().Where(st =>
                 st.USER_ID == nachrichtenobject.chatNachricht.EMPFÄNGER_ID));
 
             if (empfänger.Count() == 1)
@@ -672,7 +685,7 @@ namespace AufgabenServer
 
         static public void SendMessage(object nachrichtenObject)
         {
-            ArrayList ar = new ArrayList(ClientThreads);
+            ArrayList ar = (ArrayList)ClientThreads.Clone();
 
             foreach (ServerThread _clientThread in ar)
             {
