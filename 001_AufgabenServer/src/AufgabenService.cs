@@ -497,8 +497,9 @@ namespace AufgabenServer
             }
             else
             {
-                ServerLog.WriteLine("Der Server konnte nicht auf der Adresse " + _host + ":" + _port + " gestartet werden", ServerLog.LogTyp.FEHLER);
-                throw new InvalidOperationException("Der Server konnte nicht auf der Adresse " + _host + ":" + _port + " gestartet werden");
+                string fehler = "Der Server konnte nicht auf der Adresse " + _host + ":" + _port + " gestartet werden";
+                ServerLog.WriteLine(fehler, ServerLog.LogTyp.FEHLER);
+                throw new InvalidOperationException(fehler);
             }
         }
 
