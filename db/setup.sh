@@ -17,7 +17,7 @@ if ! laeuft; then
     for i in $(seq 30); do laeuft && break; sleep 1; done
 fi
 
-wert() { sed -n "s/^$1=//p" ../001_AufgabenServer/Config.ini | tr -d '\r'; }
+wert() { sed -n "s/^$1=//p" ../AufgabenServer/Config.ini | tr -d '\r'; }
 DB_NAME=$(wert DbName)
 DB_USER=$(wert DbUser)
 DB_PASS=$(wert DbPass)
