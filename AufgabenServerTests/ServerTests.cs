@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AufgabenServerTests
 {
-    public class JobTests
+    public class ServerTests
     {
         private static Dictionary<string, int> Users(params object[] paare)
         {
