@@ -197,7 +197,7 @@ namespace AufgabenServer
                                             "Vom Server verwendete Protokollversion: " + ServerProtokollVersion
                                     }
                                 };
-                                Broadcast(serverpackage);
+                                Sende(serverpackage);
                             }
                             else if (ProtokollVersion > ServerProtokollVersion)
                             {
@@ -213,12 +213,12 @@ namespace AufgabenServer
                                             "Vom Server verwendete Protokollversion: " + ServerProtokollVersion
                                     }
                                 };
-                                Broadcast(serverpackage);
+                                Sende(serverpackage);
                             }
 
                             Console.WriteLine("{0} hat sich verbunden - PC-NAME: {1} - Protokollversion: {2}", USER_NAME, PC_NAME, ProtokollVersion);
                             ServerLog.WriteLine(USER_NAME + " hat sich verbunden.", ServerLog.LogTyp.INFO);
-                            ServerProtokoll nachrichtDieGrößteChatUsersAussendet = new ServerProtokoll()
+                            ServerProtokoll userListeNachricht = new ServerProtokoll()
                             {
                                 userVerfügbarNachricht = new UserVerfügbarNachricht()
                                 {
@@ -226,7 +226,7 @@ namespace AufgabenServer
                                 }
                             };
 
-                            AufgabenService.SendMessage(nachrichtDieGrößteChatUsersAussendet);
+                            AufgabenService.SendMessage(userListeNachricht);
 
                             #endregion UserLogin
                         }
@@ -249,7 +249,7 @@ namespace AufgabenServer
                         {
                             nachrichtenobject.userVerfügbarNachricht.VERBUNDENE_USERS = VerbundeneUser();
                             Console.WriteLine("Abruf der Chatliste");
-                            Broadcast(nachrichtenobject);
+                            Sende(nachrichtenobject);
                         }
                         else if (nachrichtenobject.chatNachricht != null)
                         {
@@ -335,7 +335,7 @@ namespace AufgabenServer
                 }
             }
 
-            public void Broadcast(Object nachrichtenObject)
+            public void Sende(Object nachrichtenObject)
             {
                 string data = NachrichtenSerializer.SerializeObject(nachrichtenObject) + Encoding.UTF8.GetString(new byte[] { AufgabenService.delimiter });
                 Byte[] bytes = Encoding.UTF8.GetBytes(data);
@@ -558,14 +558,14 @@ namespace AufgabenServer
         {
             AufgabenServerEventLog.WriteEntry(e.Client.IP + " hat die Verbindung getrennt", EventLogEntryType.Information, 201);
             ClientThreads.Remove(e.Client);
-            ServerProtokoll nachrichtDieGrößteChatUsersAussendet = new ServerProtokoll()
+            ServerProtokoll userListeNachricht = new ServerProtokoll()
             {
                 userVerfügbarNachricht = new UserVerfügbarNachricht()
                 {
                     VERBUNDENE_USERS = VerbundeneUser()
                 }
             };
-            SendMessage(nachrichtDieGrößteChatUsersAussendet);
+            SendMessage(userListeNachricht);
         }
 
         IEnumerable<IPAddress> GetIPAddresses()
@@ -578,8 +578,8 @@ namespace AufgabenServer
 
             foreach (var nic in concernedNICs)
             {
-                var console_ipprops = nic.GetIPProperties();
-                foreach (var ip in console_ipprops.UnicastAddresses)
+                var ipProps = nic.GetIPProperties();
+                foreach (var ip in ipProps.UnicastAddresses)
                 {
                     if (ip.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                         continue;
@@ -676,7 +676,7 @@ namespace AufgabenServer
 
             if (empfänger.Count() == 1)
             {
-                empfänger.First().Broadcast(nachrichtenobject);
+                empfänger.First().Sende(nachrichtenobject);
             }
             else
             {
@@ -690,7 +690,7 @@ namespace AufgabenServer
 
             foreach (ServerThread _clientThread in ar)
             {
-                _clientThread.Broadcast(nachrichtenObject);
+                _clientThread.Sende(nachrichtenObject);
             }
         }
 

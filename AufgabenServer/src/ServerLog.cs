@@ -18,26 +18,26 @@ namespace AufgabenServer
         {
             try
             {
-                string machineInfo = "";
+                string präfix = "";
                 switch (_logTyp)
                 {
                     case LogTyp.INFO:
-                        machineInfo = "[INFO " + DateTime.Now + "] ";
+                        präfix = "[INFO " + DateTime.Now + "] ";
                         break;
 
                     case LogTyp.FEHLER:
-                        machineInfo = "[FEHLER" + DateTime.Now + "] ";
+                        präfix = "[FEHLER" + DateTime.Now + "] ";
                         break;
 
                     case LogTyp.WARNUNG:
-                        machineInfo = "[WARNUNG " + DateTime.Now + "] ";
+                        präfix = "[WARNUNG " + DateTime.Now + "] ";
                         break;
 
                     default:
                         break;
                 }
 
-                File.AppendAllText(_logfile, machineInfo + _message + Environment.NewLine);
+                File.AppendAllText(_logfile, präfix + _message + Environment.NewLine);
             }
             catch (IOException)
             {
