@@ -590,10 +590,8 @@ namespace AufgabenServer
                 }
             }
 
-            List<IPAddress> adds = ips
+            return ips
          .OrderByDescending(ip => RankIpAddress(ip)).ToList();
-
-            return adds;
         }
 
         private int RankIpAddress(IPAddress addr)
